@@ -152,7 +152,8 @@ namespace LantaRio
 
             // Applies the attribute patches in Hooks; the returned instance is reused for the
             // by-name camera patch below.
-            var harmony = Harmony.CreateAndPatchAll(typeof(Hooks), GUID);
+            var harmony = new Harmony(GUID);
+            harmony.CreateClassProcessor(typeof(Hooks)).Patch();
 
             // Skip Studio's camera update while the pointer is over LantaRio's window.
             try
