@@ -46,7 +46,7 @@ public class FBSCtrlMouth
         dictNowFace = new Dictionary<int, float>(dictFace);
     }
 
-    /// <summary>Sets every pattern's blend shape to the sum of the weights that name it, as 0-100.</summary>
+    /// <summary>Sets every pattern's blend shape to the sum of the weights that name it, held within 0-100.</summary>
     public void CalculateBlendShape()
     {
         foreach (FBSTargetInfo target in FBSTarget ?? new FBSTargetInfo[0])
@@ -65,7 +65,7 @@ public class FBSCtrlMouth
             }
             foreach (KeyValuePair<int, float> kv in sums)
             {
-                target.smrTarget.SetBlendShapeWeight(kv.Key, kv.Value);
+                target.smrTarget.SetBlendShapeWeight(kv.Key, Mathf.Clamp(kv.Value, 0f, 100f));
             }
         }
     }
