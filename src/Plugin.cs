@@ -648,25 +648,26 @@ namespace LantaRio
         }
 
         /// <summary>
-        /// Places a clip after snapping and clamping its start, grows the timeline to fit it, and
-        /// rejects the clip if it overlaps another on the same track.
+        /// Places a clip after snapping and clamping its start, rejects the clip if it overlaps
+        /// another on the same track, and otherwise grows the timeline to fit it.
         /// </summary>
         bool AddClip(int trackIndex, string relPath, float start, WavData wav)
         {
             // For example a start of 1.23 snaps to 1.25; with a 30 s timeline the start is capped
-            // at 29.9 s so a clip can always begin inside it.
-            start = Mathf.Clamp(Snap(start), 0f, Mathf.Max(0f, _totalLength - 0.1f));
+            // at 29.9 s so a clip can always begin inside it. A start past the end, as a
+            // duplicate's may be, is capped at 179.9 s instead, as the timeline grows to fit it.
+            start = Mathf.Clamp(Snap(start), 0f, Mathf.Max(0f, (start > _totalLength ? 180f : _totalLength) - 0.1f));
             Clip clip = new Clip { RelPath = relPath, Start = start, Wav = wav };
+            if (Overlaps(trackIndex, clip, null))
+            {
+                _status = "同じトラックのクリップと重なるため配置できません";
+                return false;
+            }
             if (clip.End > _totalLength)
             {
                 // A clip ending at 31.4 s on a 30 s timeline raises the length to 32 s, never past
                 // 180 s.
                 _totalLength = Mathf.Min(180f, Mathf.Ceil(clip.End));
-            }
-            if (Overlaps(trackIndex, clip, null))
-            {
-                _status = "同じトラックのクリップと重なるため配置できません";
-                return false;
             }
             _tracks[trackIndex].Clips.Add(clip);
             // Clips are kept ordered by start time after every insertion.
@@ -1458,6 +1459,12 @@ namespace LantaRio
                     {
                         RestoreMouth(_tracks[_popupTrack]);
                         _tracks[_popupTrack].Char = c;
+                        // A clip already playing keeps its PlayingClip, so the new character's
+                        // mouth is captured here for RestoreMouth to put back.
+                        if (_tracks[_popupTrack].PlayingClip != null)
+                        {
+                            SnapshotMouth(_tracks[_popupTrack]);
+                        }
                         _status = "キャラ" + TrackLetter(_popupTrack) + " = " + label;
                         _popup = PopupKind.None;
                     }
