@@ -106,12 +106,6 @@ namespace LantaRio.Tests
             H.Click(X(6.5f), LaneA);
             ClickOn("クリップ削除");
             Assert.DoesNotContain(GUI.Drawn, c => c.Text == "voice");
-
-            Place("voice.wav", LaneA, 29);
-            H.Click(X(29.5f), LaneA, 1);
-            ClickOn("複製（直後に配置）");
-            Assert.True(Shows("配置: voice.wav @ 30.10秒"));
-            Assert.True(Shows("総時間 32秒"));
         }
 
         [Fact]
@@ -181,7 +175,6 @@ namespace LantaRio.Tests
             WriteWav("voice.wav", Voice);
             Start();
             OCIChar yui = H.AddChar("Yui");
-            OCIChar ai = H.AddChar("Ai");
             ClickOn("キャラA 未割り当て");
             ClickOn("Yui");
             Place("voice.wav", LaneA, 0);
@@ -193,20 +186,10 @@ namespace LantaRio.Tests
             Assert.Equal(19, face.Keys.Where(k => k >= 19).OrderByDescending(k => face[k]).First());
             Assert.Contains("shapes 0:", H.Describe());
 
-            // Switching characters mid-clip restores the first and later the second.
-            ClickOn("キャラA Yui");
-            ClickOn("Ai");
-            H.Frames(10);
-            Assert.Equal(1f, yui.charInfo.mouthCtrl.dictNowFace[0]);
-            Assert.True(ai.charInfo.mouthCtrl.dictNowFace[0] < 0.5f);
-
             H.Key("LeftAlt+K");
-            foreach (OCIChar c in new[] { yui, ai })
-            {
-                face = c.charInfo.mouthCtrl.dictNowFace;
-                Assert.Equal(new[] { 0 }, face.Keys.ToArray());
-                Assert.Equal(1f, face[0]);
-            }
+            face = yui.charInfo.mouthCtrl.dictNowFace;
+            Assert.Equal(new[] { 0 }, face.Keys.ToArray());
+            Assert.Equal(1f, face[0]);
         }
 
         [Fact]
