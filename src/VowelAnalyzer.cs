@@ -41,12 +41,12 @@ namespace LantaRio
             _samples = new float[n];
             for (int i = 0; i < n; i++)
             {
-                float souce = 0;
+                float sum = 0;
                 for (int j = 0; j < step; j++)
                 {
-                    souce += mono[i * step + j];
+                    sum += mono[i * step + j];
                 }
-                _samples[i] = souce / step;
+                _samples[i] = sum / step;
             }
         }
 
@@ -68,9 +68,9 @@ namespace LantaRio
                 // Pre-emphasis by 0.97 lifts higher frequencies so F2 stands out; the first sample
                 // of the signal uses itself as its predecessor.
                 double prev = begin + i > 0 ? _samples[begin + i - 1] : cur;
-                double diif = cur - 0.97 * prev;
-                double han = 0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (win - 1));
-                seg[i] = diif * han;
+                double emphasized = cur - 0.97 * prev;
+                double hann = 0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (win - 1));
+                seg[i] = emphasized * hann;
             }
 
             var lpc = Lpc(seg, Order);
@@ -161,12 +161,12 @@ namespace LantaRio
             var r = new double[order + 1];
             for (int l = 0; l <= order; l++)
             {
-                double srcRate = 0;
+                double sum = 0;
                 for (int i = 0; i + l < seg.Length; i++)
                 {
-                    srcRate += seg[i] * seg[i + l];
+                    sum += seg[i] * seg[i + l];
                 }
-                r[l] = srcRate;
+                r[l] = sum;
             }
             // Near-zero energy would make the recursion divide by about zero; null makes WeightsAt
             // use its fallback.
