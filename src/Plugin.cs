@@ -1136,11 +1136,11 @@ namespace LantaRio
                 TogglePlayPause();
             }
             x += 138;
-            if (GUI.Button(new Rect(x, 30, HeaderW, 30), "停止・0秒へ", _buttonStyle))
+            if (GUI.Button(new Rect(x, 30, 110, 30), "停止・0秒へ", _buttonStyle))
             {
                 StopPlayback();
             }
-            x += RulerY;
+            x += 118;
             _loop = GUI.Toggle(new Rect(x, 30, 80, 30), _loop, "ループ", _toggleStyle);
             x += 88;
             GUI.Label(new Rect(x, 34, 150, 24), $"再生位置 {_playhead:F2} / {_totalLength:F0} 秒", _labelStyle);
@@ -1427,7 +1427,7 @@ namespace LantaRio
                 return;
             }
             float w = _popup == PopupKind.WavPicker ? 390f : 300f;
-            float h = _popup == PopupKind.ClipMenu ? HeaderW : _popup == PopupKind.WavPicker ? 338f : 260f;
+            float h = _popup == PopupKind.ClipMenu ? 110f : _popup == PopupKind.WavPicker ? 338f : 260f;
             float x = Mathf.Min(_popupPos.x, _rect.width - w - 8);
             float y = Mathf.Min(_popupPos.y, _rect.height - h - 8);
             Rect r = new Rect(x, y, w, h);
