@@ -1681,14 +1681,14 @@ namespace LantaRio
                                 for (int i = 0; i < 5; i++)
                                 {
                                     FBSTargetInfo.CloseOpen pair = ptn[VowelPtn[i]];
-                                    int close = Plugin.GetInt(pair, "Close");
-                                    int open2 = Plugin.GetInt(pair, "Open");
+                                    int closeShape = Plugin.GetInt(pair, "Close");
+                                    int openShape = Plugin.GetInt(pair, "Open");
                                     float w = track.Weights[i] * open;
                                     // Writes only when the pattern's close and open shapes are the
                                     // same blend shape and that index exists on the mesh.
-                                    if (close >= 0 && close == open2 && close < smr.sharedMesh.blendShapeCount)
+                                    if (closeShape >= 0 && closeShape == openShape && closeShape < smr.sharedMesh.blendShapeCount)
                                     {
-                                        smr.SetBlendShapeWeight(close, w * 100f);
+                                        smr.SetBlendShapeWeight(closeShape, w * 100f);
                                     }
                                 }
                             }
