@@ -252,9 +252,8 @@ namespace LantaRio
             // The index is floor(0.95·count), clamped to the last element, so 200 frames use
             // sorted[190]. A few loud spikes therefore don't set the scale.
             float percentile = sorted[Math.Min(sorted.Length - 1, (int) (sorted.Length * 0.95f))];
-            // The scale never falls below 0.01, the value of FrameSec, so near-silent audio still
-            // gets a nonzero divisor.
-            float max = Mathf.Max(percentile, FrameSec);
+            // The scale never falls below 0.01, so near-silent audio still gets a nonzero divisor.
+            float max = Mathf.Max(percentile, 0.01f);
             // RMSが基準の10%(下限0.008)未満なら口を閉じる
             float gate = Math.Max(0.008f, max * 0.1f);
 
